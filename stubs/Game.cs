@@ -36,7 +36,7 @@ public class Terminal : MonoBehaviour
 	{
 		if (type == Talker.Type.Shout) text = text.ToUpper();
 		else if (type == Talker.Type.Whisper) text = text.ToLowerInvariant();
-		AddString((timestamp ? $"[{System.DateTime.Now:HH:mm}] " : "") + $"{user}: {text}");
+		AddString($"{user}: {text}");
 	}
 
 	/// <summary>Writes all but the newest m_scrollHeight lines, and never fewer than 5.</summary>
